@@ -76,8 +76,8 @@ public static void Install(string target,string rom,bool desktop,Action<string> 
   if(File.Exists(oldm)) foreach(string old in File.ReadAllLines(oldm,System.Text.Encoding.UTF8)){ Inside(target,old); if(!manifestNames.Contains(old)) manifestNames.Add(old); }
   File.WriteAllLines(Path.Combine(staging,"installed-files.txt"),manifestNames,System.Text.Encoding.UTF8);
   File.WriteAllText(Path.Combine(staging,"install-variant.txt"),WithRom?"WITH-ROM":"WITHOUT-ROM");
-  foreach(string n in names){
-   string rel=n, src=Inside(staging,rel), dst=Inside(target,rel), bak=Inside(backup,rel);
+  foreach(string rel in names){
+   string src=Inside(staging,rel), dst=Inside(target,rel), bak=Inside(backup,rel);
    Directory.CreateDirectory(Path.GetDirectoryName(dst));
    // Only files that already exist are backed up. A file with no backup is one this run created.
    if(File.Exists(dst)){ Directory.CreateDirectory(Path.GetDirectoryName(bak)); File.Copy(dst,bak,true); }
