@@ -45,13 +45,13 @@ internal class RemoveGame {
             // remove the complete manifest before deleting its directory
             foreach(string f in files) if(!string.Equals(f, currentExe, StringComparison.OrdinalIgnoreCase) && File.Exists(f)) File.Delete(f);
             if(!test) {
-                using(RegistryKey r = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\renretix.DonkeyKongArcade")) {
+                using(RegistryKey r = Registry.CurrentUser.OpenSubKey(Setup.RegKey)) {
                     // The entry is removed only when it points at this root, so another
                     // installation keeps its entry.
                     if(r != null && string.Equals((string)r.GetValue("InstallLocation"), root, StringComparison.OrdinalIgnoreCase)) {
                         // The handle is released before the key is deleted.
                         r.Close();
-                        Registry.CurrentUser.DeleteSubKeyTree(@"Software\Microsoft\Windows\CurrentVersion\Uninstall\renretix.DonkeyKongArcade", false);
+                        Registry.CurrentUser.DeleteSubKeyTree(Setup.RegKey, false);
                     }
                 }
                 string programs = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Programs), "Donkey Kong Arcade by renretix");
